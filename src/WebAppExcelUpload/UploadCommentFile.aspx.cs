@@ -27,7 +27,7 @@ namespace WebAppExcelUpload
                 string FilePath = string.Empty;
                 if (xclFileUpload.HasFile)
                 {
-                    string tempFolder = Path.GetFullPath(Server.MapPath(@"~\Temp\"));
+                    string tempFolder = Path.GetFullPath(Server.MapPath("~/Temp/"));
                     if (!tempFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
                         tempFolder += Path.DirectorySeparatorChar;
