@@ -80,9 +80,10 @@ namespace WebAppExcelUpload.Tests
             return string.Concat(Directory.GetFiles(Path.Combine(SiteFixture.Site, "ErrorLog"), pattern).OrderBy(f => f).Select(File.ReadAllText));
         }
 
-        private static string Snapshot(params string[] folders)
+        // The files of Temp/, ErrorLog/ and the site root, with their sizes.
+        private static string Snapshot()
         {
-            return string.Join("\n", folders.SelectMany(f => Directory.GetFiles(Path.Combine(SiteFixture.Site, f))).Concat(Directory.GetFiles(SiteFixture.Site))
+            return string.Join("\n", new[] { "Temp", "ErrorLog" }.SelectMany(f => Directory.GetFiles(Path.Combine(SiteFixture.Site, f))).Concat(Directory.GetFiles(SiteFixture.Site))
                 .OrderBy(f => f).Select(f => f + " " + new FileInfo(f).Length));
         }
 
@@ -149,11 +150,11 @@ namespace WebAppExcelUpload.Tests
         [Fact]
         public void SubmitWithNoFileSavesAndLogsNothing()
         {
-            string before = Snapshot("Temp", "ErrorLog");
+            string before = Snapshot();
 
             Submit("", new byte[0]);
 
-            Assert.Equal(before, Snapshot("Temp", "ErrorLog"));
+            Assert.Equal(before, Snapshot());
         }
     }
 }
