@@ -87,7 +87,7 @@ namespace WebAppExcelUpload.Tests
                 .OrderBy(f => f).Select(f => f + " " + new FileInfo(f).Length));
         }
 
-        // A workbook of sheets, each a header row and one data row; a null value is a cell that is there without a value.
+        // A workbook of sheets, each a header row and one data row; a null value is a blank cell, left out of the row as Excel does.
         private static byte[] Workbook(params (string name, string[] row)[] sheets)
         {
             var stream = new MemoryStream();
@@ -101,9 +101,9 @@ namespace WebAppExcelUpload.Tests
                 {
                     WorksheetPart ws = wb.AddNewPart<WorksheetPart>();
                     Row header = new Row { RowIndex = 1 };
-                    header.Append(new Cell { DataType = CellValues.SharedString, CellValue = new CellValue("0") });
+                    header.Append(new Cell { CellReference = "A1", DataType = CellValues.SharedString, CellValue = new CellValue("0") });
                     Row data = new Row { RowIndex = 2 };
-                    data.Append(row.Select(v => v == null ? new Cell() : new Cell { CellValue = new CellValue(v) }));
+                    data.Append(row.Select((v, i) => v == null ? null : new Cell { CellReference = (char)('A' + i) + "2", CellValue = new CellValue(v) }).Where(c => c != null));
                     ws.Worksheet = new Worksheet(new SheetData(header, data));
                     wb.Workbook.Sheets.Append(new Sheet { Name = name, SheetId = id++, Id = wb.GetIdOfPart(ws) });
                 }
@@ -131,17 +131,12 @@ namespace WebAppExcelUpload.Tests
             Assert.DoesNotContain("Summary", added);
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void FailedUploadIsLoggedAsError(bool workbookWithShortRow)
+        [Fact]
+        public void FailedUploadIsLoggedAsError()
         {
-            byte[] content = workbookWithShortRow
-                ? Workbook(("Batch1", new[] { "1", "2", "3", "4", "5" }))
-                : Encoding.UTF8.GetBytes("not a workbook");
             string before = ReadLogs("Error_*.txt");
 
-            Submit(workbookWithShortRow ? "short.xlsx" : "notes.txt", content);
+            Submit("notes.txt", Encoding.UTF8.GetBytes("not a workbook"));
 
             string added = ReadLogs("Error_*.txt").Substring(before.Length);
             Assert.Contains(" Method Name  :   btnsubmit_Click\r\n", added);

@@ -89,7 +89,8 @@ namespace WebAppExcelUpload
 
                                     for (int i = 0; i < 6; i++)// only 6 columns need to read.
                                     {
-                                        Cell c = cells.ElementAt(i);
+                                        // a blank cell may be left out of the row, so a cell is found by its column reference where it has one.
+                                        Cell c = cells.Where((cell, n) => cell.CellReference == null ? n == i : new string(cell.CellReference.Value.TakeWhile(char.IsLetter).ToArray()) == ((char)('A' + i)).ToString()).FirstOrDefault() ?? new Cell();
 
                                         if (c.DataType != null && c.DataType == CellValues.SharedString)
                                         {
