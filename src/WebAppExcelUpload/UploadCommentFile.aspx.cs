@@ -1,5 +1,4 @@
 using AppCode;
-using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using OfficeOpenXml;
@@ -65,9 +64,8 @@ namespace WebAppExcelUpload
                     {
                         SharedStringTable sst = doc.WorkbookPart.SharedStringTablePart.SharedStringTable;
                         DataTable xldatatable = generateExcelDataTable();
-                        foreach (OpenXmlElement x in doc.WorkbookPart.Workbook.Sheets)
+                        foreach (Sheet s in doc.WorkbookPart.Workbook.Sheets)
                         {
-                            Sheet s = (Sheet)x;
                             // in order to avoid unwanted sheet processing.
                             if (s.Name.ToString().ToUpper().Contains("SUMMARY"))
                             {
