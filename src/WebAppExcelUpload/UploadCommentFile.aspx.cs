@@ -92,7 +92,7 @@ namespace WebAppExcelUpload
 
                                         if (c.DataType != null && c.DataType == CellValues.SharedString)
                                         {
-                                            fillDataRow((i + 1), odr, sst.ChildElements[Convert.ToInt32(c.CellValue.InnerText)].InnerText.ToString());
+                                            fillDataRow((i + 1), odr, sst.ChildElements[Convert.ToInt32(c.CellValue.InnerText)].InnerText);
                                         }
                                         else if (c.CellValue != null)
                                         {
@@ -172,7 +172,7 @@ namespace WebAppExcelUpload
 
                     if (excelWorksheet.Name.Contains("summary")) continue;
                     row = 2;
-                    while (Convert.ToString(excelWorksheet.Cells[row, 1].Text).Trim().Length > 0)
+                    while (excelWorksheet.Cells[row, 1].Text.Trim().Length > 0)
                     {
                         DataRow odr = xldatatable.NewRow();
                         odr["BatchId"] = excelWorksheet.Name;
@@ -183,27 +183,27 @@ namespace WebAppExcelUpload
                             switch (col)
                             {
                                 case 1:
-                                    odr["RespId"] = Convert.ToString(excelWorksheet.Cells[row, col].Text);
+                                    odr["RespId"] = excelWorksheet.Cells[row, col].Text;
                                     break;
 
                                 case 2:
-                                    odr["VerbatimQueId"] = Convert.ToString(excelWorksheet.Cells[row, col].Text);
+                                    odr["VerbatimQueId"] = excelWorksheet.Cells[row, col].Text;
                                     break;
 
                                 case 3:
-                                    odr["SourceText"] = Convert.ToString(excelWorksheet.Cells[row, col].Text);
+                                    odr["SourceText"] = excelWorksheet.Cells[row, col].Text;
                                     break;
 
                                 case 4:
-                                    odr["Category"] = Convert.ToString(excelWorksheet.Cells[row, col].Text);
+                                    odr["Category"] = excelWorksheet.Cells[row, col].Text;
                                     break;
 
                                 case 5:
-                                    odr["SentimentValue"] = Convert.ToString(excelWorksheet.Cells[row, col].Text);
+                                    odr["SentimentValue"] = excelWorksheet.Cells[row, col].Text;
                                     break;
 
                                 case 6:
-                                    odr["SentimentType"] = Convert.ToString(excelWorksheet.Cells[row, col].Text);
+                                    odr["SentimentType"] = excelWorksheet.Cells[row, col].Text;
                                     break;
                             }
                             col++;
